@@ -10,17 +10,20 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SolviNor.Tests {
-    // Each test is a hub: a new plug-in in a working folder of its own that records all the plug-in raises.
-    // Run through stubs/run, which provides the board and the URL folder.
+    // Each test is a hub: a new plug-in in a working folder of its own (with or without the settings file) that
+    // records all the plug-in raises. Run through stubs/run, which provides the board, the URL folder and the mail.
     public class TeldeToWhiteboardTests : IDisposable {
         const string Open = "00000000-0000-0000-0000-100000000008";
         const string Export = "00000000-0000-0000-0000-100000000009";
         const string Save = "00000000-0000-0000-0000-100000000010";
         const string Close = "00000000-0000-0000-0000-100000000011";
+        const string Email = "00000000-0000-0000-0000-100000000012";
         static readonly string Pictures = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
+        static readonly string Settings = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TeldetoWhiteboardSettings.xml"));
         readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
         readonly TeldeToWhiteboard plugin = new TeldeToWhiteboard();
         readonly List<string> raised = new List<string>();
+        string[] picturesBefore;
 
         public TeldeToWhiteboardTests() {
             Directory.SetCurrentDirectory(folder);
@@ -48,16 +51,38 @@ namespace SolviNor.Tests {
             Assert.True(condition());
         }
 
-        void Load() {
+        void Load(string settings = null) {
+            if (settings != null) {
+                File.WriteAllText("TeldetoWhiteboardSettings.xml", settings);
+            }
             plugin.Load();
         }
 
         void Press(string element) => plugin.UIElementEvent(new UIEventArgs { ElementId = new Guid(element) });
 
-        void OpenBoard() {
+        void OpenBoard(params string[] users) {
             Press(Open);
             WaitUntil(() => BoardRunning);
+            picturesBefore = Directory.GetFiles(Pictures);
+            foreach (var user in users) {
+                plugin.UserConnected(new UserEventArgs { TargetUser = new UserInfo { Name = user } });
+            }
         }
+
+        // Presses Email; returns the one message that arrived in the folder.
+        string EmailInto(string messages) {
+            var before = Directory.GetFiles(messages);
+            Press(Email);
+            return File.ReadAllText(Directory.GetFiles(messages).Except(before).Single());
+        }
+
+        string[] EmailSentTo() {
+            raised.Clear();
+            Press(Email);
+            return raised.Where(r => r.StartsWith("toast: Email sent ")).Select(r => r.Substring(18)).ToArray();
+        }
+
+        void AssertBoardFilesDeleted() => Assert.Empty(Directory.GetFiles(Pictures).Except(picturesBefore));
 
         [Fact]
         public void LoadBuildsTheButtonsAndLogsAMissingSettingsFileAndUnLoadLogs() {
@@ -114,13 +139,65 @@ namespace SolviNor.Tests {
         [Fact]
         public void EveryCommandButOpenToastsNotRunningWithNoBoard() {
             Load();
-            foreach (var element in new[] { Export, Save, Close }) {
+            foreach (var element in new[] { Export, Save, Close, Email }) {
                 Press(element);
             }
 
-            Assert.Equal(3, raised.Count(r => r == "toast: TeldeTo Whiteboard - Not running!"));
+            Assert.Equal(4, raised.Count(r => r == "toast: TeldeTo Whiteboard - Not running!"));
             Assert.Equal("TeldeTo Whiteboard - Not running!", plugin.GetHubText());
             Assert.DoesNotContain("stop all presenters", raised);
+        }
+
+        [Fact]
+        public void EmailBySmtpMailsBothFilesFromUserToTheValidUsersAndDeletesThem() {
+            Load(Settings);
+            OpenBoard("anna@example.com", "bob@example.com", "Carl Meeting");
+            var mail = EmailInto(Path.Combine(Environment.GetEnvironmentVariable("SMTP_MAILDIR"), "new"));
+
+            Assert.Contains("X-MailFrom: whiteboard@localhost", mail);
+            Assert.Contains("X-RcptTo: anna@example.com, bob@example.com\n", mail);
+            Assert.Matches("application/octet-stream; name=\".+\\.ffwb\"", mail);
+            Assert.Matches("image/png; name=\".+\\.png\"", mail);
+            Assert.Contains("log: UserInfo.Name ha an incorrect email format", raised);
+            AssertBoardFilesDeleted();
+        }
+
+        [Fact]
+        public void EmailBySmtpWithAWrongPasswordToastsTheSmtpException() {
+            Load(Settings.Replace("<Pwd>", "<Pwd>wrong"));
+            OpenBoard("anna@example.com");
+            Press(Email);
+
+            Assert.Contains(raised, r => r.StartsWith("toast: Smtp exception : "));
+            AssertBoardFilesDeleted();
+        }
+
+        [Fact]
+        public void EmailByMandrillDeliversBothFilesAndToastsEachRecipient() {
+            Load();
+            OpenBoard("anna@example.com", "bob@example.com");
+            var mail = EmailInto(Environment.GetEnvironmentVariable("MANDRILL_OUTBOX"));
+
+            Assert.Contains("To: anna@example.com, bob@example.com\r\n", mail);
+            Assert.Contains("Subject: TeldeTo Whiteboard", mail);
+            Assert.Matches("application/ffwb; name=\".+\\.ffwb\"", mail);
+            Assert.Matches("image/png; name=\".+\\.png\"", mail);
+            Assert.Equal(new[] { "toast: Email sent anna@example.com", "toast: Email sent bob@example.com" }, raised.Where(r => r.StartsWith("toast:")));
+            AssertBoardFilesDeleted();
+        }
+
+        [Fact]
+        public void RecipientsAreTheConnectedUsersThenThePresentationsUntilItEnds() {
+            Load();
+            OpenBoard("anna@example.com", "anna@example.com", "bob@example.com", "carl@example.com");
+            plugin.UserDisconnected(new UserEventArgs { TargetUser = new UserInfo { Name = "carl@example.com" } });
+            Assert.Equal(new[] { "anna@example.com", "bob@example.com" }, EmailSentTo());
+
+            plugin.UserPresentationStart(new UserEventArgs { CurrentUsers = new List<UserInfo> { new UserInfo { Name = "dora@example.com" } } });
+            Assert.Equal(new[] { "dora@example.com" }, EmailSentTo());
+
+            plugin.UserPresentationEnd(new UserEventArgs());
+            Assert.Empty(EmailSentTo());
         }
     }
 }
