@@ -168,7 +168,7 @@ namespace SolviNor.Tests {
             OpenBoard("anna@example.com");
             Press(Email);
 
-            Assert.Contains(raised, r => r.StartsWith("toast: Smtp exception : "));
+            Assert.Contains(raised, r => r.StartsWith("toast: Smtp exception : 535 "));
             AssertBoardFilesDeleted();
         }
 
