@@ -18,12 +18,11 @@ namespace Intel.CFC.Plugin {
 
     public class PluginUIElement {
         public PluginUIElement(Guid id, UIElementType type, string label, string description, byte[] imageBytes) {
-            Id = id; Type = type; Label = label; Description = description; ImageBytes = imageBytes;
+            Id = id; Type = type; Label = label; ImageBytes = imageBytes;
         }
         public Guid Id { get; }
         public UIElementType Type { get; }
         public string Label { get; }
-        public string Description { get; }
         public byte[] ImageBytes { get; }
     }
 

@@ -115,14 +115,11 @@ namespace SolviNor.Tests {
             OpenBoard();
             var before = Directory.GetFiles(Pictures, pattern);
             Press(element);
-            WaitUntil(() => Directory.GetFiles(Pictures, pattern).Except(before).Any());
-            var file = Directory.GetFiles(Pictures, pattern).Except(before).Single();
-            Thread.Sleep(200);
-            var length = new FileInfo(file).Length;
-            File.Delete(file);
+            WaitUntil(() => Directory.GetFiles(Pictures, pattern).Except(before).Any(file => new FileInfo(file).Length > 0));
+            var written = Directory.GetFiles(Pictures, pattern).Except(before).Single();
+            File.Delete(written);
 
-            Assert.True(Guid.TryParse(Path.GetFileNameWithoutExtension(file), out _));
-            Assert.NotEqual(0, length);
+            Assert.True(Guid.TryParse(Path.GetFileNameWithoutExtension(written), out _));
         }
 
         [Fact]
