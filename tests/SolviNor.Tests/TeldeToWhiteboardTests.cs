@@ -113,10 +113,9 @@ namespace SolviNor.Tests {
         public void ExportAndSaveLeaveANewBoardFileInMyPictures(string element, string pattern) {
             Load();
             OpenBoard();
-            var before = Directory.GetFiles(Pictures, pattern);
             Press(element);
-            WaitUntil(() => Directory.GetFiles(Pictures, pattern).Except(before).Any(file => new FileInfo(file).Length > 0));
-            var written = Directory.GetFiles(Pictures, pattern).Except(before).Single();
+            WaitUntil(() => Directory.GetFiles(Pictures, pattern).Except(picturesBefore).Any(file => new FileInfo(file).Length > 0));
+            var written = Directory.GetFiles(Pictures, pattern).Except(picturesBefore).Single();
             File.Delete(written);
 
             Assert.True(Guid.TryParse(Path.GetFileNameWithoutExtension(written), out _));
