@@ -1,6 +1,6 @@
 // A short hub: loads the SolviNor plug-in as the Intel Unite hub does, prints its info, its UI and all it raises,
 // then plays the steps on its command line: connect NAME, disconnect NAME, present NAME,NAME..., end,
-// press LABEL-or-ELEMENT-ID (waits until the plug-in has fired UI updated), wait SECONDS, unload.
+// press LABEL-or-ELEMENT-ID (waits until the plug-in's handler has ended), wait SECONDS, unload.
 using Intel.CFC.Plugin;
 using SolviNor;
 using System;
@@ -8,14 +8,27 @@ using System.Linq;
 using System.Threading;
 
 namespace Hub {
+    // The hub's context for the plug-in's async handlers: counts those running, so that a press can wait for its own.
+    class Handlers : SynchronizationContext {
+        int running;
+        public override void OperationStarted() => Interlocked.Increment(ref running);
+        public override void OperationCompleted() => Interlocked.Decrement(ref running);
+        public void WaitForAll() {
+            while (Volatile.Read(ref running) > 0) {
+                Thread.Sleep(50);
+            }
+        }
+    }
+
     static class Program {
         static void Main(string[] args) {
             var plugin = new TeldeToWhiteboard();
-            var uiUpdated = new AutoResetEvent(false);
+            var handlers = new Handlers();
+            SynchronizationContext.SetSynchronizationContext(handlers);
             plugin.MessageLogged += (message, ex) => Console.WriteLine("log: " + message + (ex == null ? "" : " " + ex.Message));
             plugin.HubToastShown += (text, image, seconds) => Console.WriteLine("toast: " + text);
             plugin.HubTextUpdated += () => Console.WriteLine("hub text updated: " + plugin.GetHubText());
-            plugin.UIUpdated += () => { Console.WriteLine("UI updated"); uiUpdated.Set(); };
+            plugin.UIUpdated += () => Console.WriteLine("UI updated");
             plugin.HubBackgroundTransparent += transparent => Console.WriteLine("hub background transparent: " + transparent);
             plugin.AllPresentersStopped += () => Console.WriteLine("all presenters stopped");
 
@@ -47,7 +60,7 @@ namespace Hub {
                     case "press":
                         var element = ui.Groups.SelectMany(g => g.UIElements).FirstOrDefault(e => e.Label == name);
                         plugin.UIElementEvent(new UIEventArgs { ElementId = element?.Id ?? new Guid(name) });
-                        uiUpdated.WaitOne();
+                        handlers.WaitForAll();
                         break;
                 }
             }

@@ -30,7 +30,7 @@ namespace SolviNor {
 
         private static string _fileName = "";
         private static bool _useSmtp = false;
-        private static bool _exported = false;
+        private static volatile bool _exported = false;
         private static string _smtpHost = "";
         private static string _smtpPort = "";
         private static string _smtpUser = "";
@@ -191,20 +191,20 @@ namespace SolviNor {
                     var machineName = System.Environment.MachineName;
                     var date = DateTime.Now.ToLongDateString();
                     var now = DateTime.Now.Hour.ToString() + DateTime.Now.Minute.ToString() + DateTime.Now.Second.ToString();
-                    _fileName = machineName + " " + date + " " + now;
 
                     if (IsFFNotes2Running() && _ffwbWatcher == null) {
+                        _fileName = machineName + " " + date + " " + now;
                         _ffwbWatcher = new FileSystemWatcher();
 
-                        Process.Start("teldeto.whiteboard:cmd=saveas&file=" + _fileName + ".ffwb");
                         _ffwbWatcher.Path = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
                         _ffwbWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
                         _ffwbWatcher.Filter = "*.ffwb";
                         _ffwbWatcher.Changed += new FileSystemEventHandler(OnFfwbChanged);
                         _ffwbWatcher.EnableRaisingEvents = true;
+                        Process.Start("teldeto.whiteboard:cmd=saveas&file=" + _fileName + ".ffwb");
 
-                        while (!_exported) {
-                            System.Threading.Thread.Sleep(100); //wait for export is completed...
+                        for (int waits = 0; !_exported && waits < 600; waits++) {
+                            await Task.Delay(100); //wait for export is completed, a minute at most...
                         }
 
                         if (_exported) {
@@ -219,12 +219,12 @@ namespace SolviNor {
                             }
 
                             _exported = false;
-
-                            _ffwbWatcher.Dispose();
-                            _ffwbWatcher = null;
-                            _imageWatcher.Dispose();
-                            _imageWatcher = null;
                         }
+
+                        _ffwbWatcher.Dispose();
+                        _ffwbWatcher = null;
+                        _imageWatcher?.Dispose();
+                        _imageWatcher = null;
 
                         File.Delete(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures) + "\\" + _fileName + ".ffwb");
                         File.Delete(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures) + "\\" + _fileName + ".png");
@@ -259,13 +259,12 @@ namespace SolviNor {
 
                 _imageWatcher = new FileSystemWatcher();
 
-                Process.Start("teldeto.whiteboard:cmd=export&file=" + _fileName + ".png");
-
                 _imageWatcher.Path = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
                 _imageWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
                 _imageWatcher.Filter = "*.png";
                 _imageWatcher.Changed += new FileSystemEventHandler(OnImageChanged);
                 _imageWatcher.EnableRaisingEvents = true;
+                Process.Start("teldeto.whiteboard:cmd=export&file=" + _fileName + ".png");
             }
         }
 

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
+using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -58,7 +59,15 @@ namespace SolviNor.Tests {
             plugin.Load();
         }
 
-        void Press(string element) => plugin.UIElementEvent(new UIEventArgs { ElementId = new Guid(element) });
+        // Presses an element as the hub does, which goes on while the plug-in's handler runs.
+        void Start(string element) => plugin.UIElementEvent(new UIEventArgs { ElementId = new Guid(element) });
+
+        // Presses an element and waits until every handler the plug-in is running has ended, through xunit's context
+        // for async void code, which also hands on what such a handler threw.
+        void Press(string element) {
+            Start(element);
+            Assert.Null(((AsyncTestSyncContext)SynchronizationContext.Current).WaitForCompletionAsync().Result);
+        }
 
         void OpenBoard(params string[] users) {
             Press(Open);
@@ -69,9 +78,10 @@ namespace SolviNor.Tests {
             }
         }
 
-        // Presses Email; returns the one message that arrived in the folder.
+        // Presses Email, and again while it is under way; returns the one message that arrived in the folder.
         string EmailInto(string messages) {
             var before = Directory.GetFiles(messages);
+            Start(Email);
             Press(Email);
             return File.ReadAllText(Directory.GetFiles(messages).Except(before).Single());
         }
@@ -178,7 +188,8 @@ namespace SolviNor.Tests {
             Assert.Contains("Subject: TeldeTo Whiteboard", mail);
             Assert.Matches("application/ffwb; name=\".+\\.ffwb\"", mail);
             Assert.Matches("image/png; name=\".+\\.png\"", mail);
-            Assert.Equal(new[] { "toast: Email sent anna@example.com", "toast: Email sent bob@example.com" }, raised.Where(r => r.StartsWith("toast:")));
+            Assert.Equal(new[] { "toast: TeldeTo Whiteboard - Busy, try later!", "toast: Email sent anna@example.com", "toast: Email sent bob@example.com" },
+                raised.Where(r => r.StartsWith("toast:")));
             AssertBoardFilesDeleted();
         }
 
