@@ -343,9 +343,6 @@ namespace SolviNor {
             }
 
             using (MailMessage mail = new MailMessage()) {
-                mail.From = new MailAddress(_smtpUser);
-                mail.Sender = new MailAddress(_smtpUser);
-
                 foreach (var user in _users) {
                     try {
                         MailAddress address = new MailAddress(user.Name);
@@ -370,6 +367,8 @@ namespace SolviNor {
 
                 using (SmtpClient client = new SmtpClient()) {
                     try {
+                        mail.From = new MailAddress(_smtpUser);
+                        mail.Sender = new MailAddress(_smtpUser);
                         client.SendCompleted += new SendCompletedEventHandler(SendCompletedCallback);
 
                         client.EnableSsl = true;

@@ -168,13 +168,16 @@ namespace SolviNor.Tests {
             AssertBoardFilesDeleted();
         }
 
-        [Fact]
-        public void EmailBySmtpWithAWrongPasswordToastsTheSmtpException() {
-            Load(Settings.Replace("<Pwd>", "<Pwd>wrong"));
+        [Theory]
+        [InlineData("<Pwd>", "<Pwd>wrong", "toast: Smtp exception : 535 ")]
+        [InlineData("<User>whiteboard@localhost", "<User>whiteboard", "toast: Exception : ")]
+        public void EmailBySmtpToastsEachFailedSend(string setting, string wrongSetting, string toast) {
+            Load(Settings.Replace(setting, wrongSetting));
             OpenBoard("anna@example.com");
             Press(Email);
+            Press(Email);
 
-            Assert.Contains(raised, r => r.StartsWith("toast: Smtp exception : 535 "));
+            Assert.Equal(2, raised.Count(r => r.StartsWith(toast)));
             AssertBoardFilesDeleted();
         }
 
