@@ -379,6 +379,7 @@ namespace SolviNor {
                         client.UseDefaultCredentials = false;
                         client.Credentials = new NetworkCredential(_smtpUser, _smtpPwd);
                         client.Send(mail);
+                        SendCompletedCallback(client, new AsyncCompletedEventArgs(null, false, null));
                     } catch (SmtpException smtpEx) {
                         var SmtpErrText = smtpEx.Message + "::";
                         if (smtpEx.InnerException != null) {
