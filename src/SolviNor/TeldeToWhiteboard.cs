@@ -44,7 +44,7 @@ namespace SolviNor {
 
             _useSmtp = ReadSettings();
 
-            MarblePlugin();
+            BuildPluginUI();
         }
 
         [System.Security.Permissions.PermissionSet(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
@@ -97,7 +97,7 @@ namespace SolviNor {
             return true;
         }
 
-        public void MarblePlugin() {
+        public void BuildPluginUI() {
 
             pluginDetails.Name = "SolviNor";
             pluginDetails.Id = new System.Guid("12345678-1234-1234-5678-123456789012");
