@@ -399,11 +399,11 @@ namespace SolviNor {
 
         private void SendCompletedCallback(object sender, AsyncCompletedEventArgs e) {
             if (e.Error != null) {
-                ShowHubToast("Error : " + e.Error.ToString() + " ## " + (string)e.UserState, ResourceToBytes(new System.Uri("/SolviNor;component/Square80x80Logo.scale-100.png", System.UriKind.Relative)), 60);
+                ShowHubToast("Error : " + e.Error.ToString() + " ## " + e.UserState, ResourceToBytes(new System.Uri("/SolviNor;component/Square80x80Logo.scale-100.png", System.UriKind.Relative)), 60);
             }
 
             if (e.Cancelled) {
-                ShowHubToast("Send canceled. " + (string)e.UserState, ResourceToBytes(new System.Uri("/SolviNor;component/Square80x80Logo.scale-100.png", System.UriKind.Relative)), 60);
+                ShowHubToast("Send canceled. " + e.UserState, ResourceToBytes(new System.Uri("/SolviNor;component/Square80x80Logo.scale-100.png", System.UriKind.Relative)), 60);
             } else {
                 ShowHubToast("Message sent.", ResourceToBytes(new System.Uri("/SolviNor;component/Square80x80Logo.scale-100.png", System.UriKind.Relative)), 60);
             }
